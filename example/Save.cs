@@ -34,7 +34,8 @@ namespace Example
             Body("Jool", sun, 68773560320, 0.05, 1.304, 52, 0, 0.1, 6000000, 2.82528e14, 2455985200, 36000, 200000);
             Body("Eeloo", sun, 90118820000, 0.26, 6.15, 50, 260, 3.14, 210000, 7.4410815e10, 119082940, 19460, 0);
 
-            FlightGlobals.ActiveVessel = Ship("Kerbal X", VesselType.Ship, new Orbit(0, 0, 700000, 0, 0, 0, 0, kerbin));
+            // As in a real save, no orbit is exactly round: Kerbal X's apsides are 140 m either side of 100 km.
+            FlightGlobals.ActiveVessel = Ship("Kerbal X", VesselType.Ship, new Orbit(0, 0.0002, 700000, 0, 0, 1.0, 0, kerbin));
             Ship("Station Alpha", VesselType.Station, new Orbit(2, 0, 850000, 0, 0, 1.0, 0, kerbin));
             Ship("Debris", VesselType.Debris, new Orbit(1, 90000.0 / 810000, 810000, 0, 0, 2.5, 0, kerbin));
             Ship("Mun Probe", VesselType.Probe, new Orbit(0, 0, 230000, 0, 0, 0, 0, mun));
