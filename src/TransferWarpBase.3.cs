@@ -21,6 +21,7 @@ namespace TransferWarp
             Orbit original = job.path;
             double origTca = job.tCa;
             Node2Plan best = null;
+            Orbit mid = new Orbit();
             Orbit tOrb = job.target.orbit;
             // Normal of the target's orbital plane, taken at the original closest approach so
             // every candidate is judged against the same plane.
@@ -101,6 +102,19 @@ namespace TransferWarp
                     // its own orbit.
                     job.path = original; job.tCa = origTca;
                     job.tn = Math.Max(tFrom, Math.Min(tTo, tn1));
+                    // At a crossing of the target's plane, also try a plane burn there followed by
+                    // the aim burn at the 90° point.
+                    if(nodeTimes.Contains(tn1) && job.tn < t90 &&
+                       PlaneStage(job, job.tn, mid, out double xA, out Vector3d dA, out double tcA))
+                    {
+                        double tA = job.tn;
+                        job.path = mid; job.tCa = tcA; job.tn = t90;
+                        IEnumerator two = SolveNode2(job);
+                        while(two.MoveNext()) yield return null;
+                        Node2Plan withPlane = MakePlan(job, true, tA, xA, dA);
+                        if(job.ok && (best==null || withPlane.score<best.score)) best = withPlane;
+                        job.path = original; job.tCa = origTca; job.tn = tA;
+                    }
                     IEnumerator one = SolveNode2(job);
                     while(one.MoveNext()) yield return null;
                     if(!job.ok) continue;
