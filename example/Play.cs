@@ -42,10 +42,11 @@ namespace Example
             Engine.Frame();
         }
 
-        /// <summary>Runs frames until the clicks are handled and no search runs.</summary>
+        /// <summary>Runs frames until the clicks are handled, the window has recalculated (it does so
+        /// at most twice a second) and no search runs.</summary>
         public static void Settle()
         {
-            for (int i = 0; i < 3; i++) Frame();
+            for (int i = 0; i < 6; i++) Frame();
             for (int i = 0; i < 1000000 && Engine.RunningCoroutines > 0; i++) Frame();
             Frame();
         }

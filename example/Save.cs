@@ -36,7 +36,7 @@ namespace Example
 
             // As in a real save, no orbit is exactly round: Kerbal X's apsides are 140 m either side of 100 km.
             FlightGlobals.ActiveVessel = Ship("Kerbal X", VesselType.Ship, new Orbit(0, 0.0002, 700000, 0, 0, 1.0, 0, kerbin));
-            Ship("Station Alpha", VesselType.Station, new Orbit(2, 0, 850000, 0, 0, 1.0, 0, kerbin));
+            Ship("Station Alpha", VesselType.Station, new Orbit(2, 0, 850000, 0, 0, 2.0, 0, kerbin));
             Ship("Debris", VesselType.Debris, new Orbit(1, 90000.0 / 810000, 810000, 0, 0, 2.5, 0, kerbin));
             Ship("Mun Probe", VesselType.Probe, new Orbit(0, 0, 230000, 0, 0, 0, 0, mun));
             Ship("Sun Probe", VesselType.Probe, new Orbit(0, 0, 1.7e10, 0, 0, 0, 0, sun));

@@ -66,7 +66,7 @@ public class Vessel : ITargetable
         get
         {
             double now = Planetarium.GetUniversalTime();
-            while (path != null && path.nextPatch != null && now > path.EndUT)
+            while (path != null && path.nextPatch != null && now >= path.EndUT)
             {
                 path = path.nextPatch;
                 path.Predict(4);
