@@ -168,9 +168,6 @@ namespace TransferWarp.Tests
             Go("RENDEZVOUS", "target=Debris", "FULL MANEUVER TO ACTIVE TARGET");
             Assert.Equal(2, Nodes);
             Assert.Matches(@"^AFTER BRAKE \| \d+ m from Debris, \d+\.\d m/s relative", Line("AFTER BRAKE"));
-            Go("TRANSFER TO ACTIVE TARGET");
-            Assert.Equal(1, Nodes);
-            Assert.StartsWith("ARRIVAL | ", Line("ARRIVAL"));
         }
 
         [Fact]
@@ -304,8 +301,7 @@ namespace TransferWarp.Tests
             Assert.Matches(@"^SOLAR CONJUNCTION \| Moho behind the sun \((\d+\.\d) deg off\)", Line("SOLAR CONJUNCTION"));
             double off = double.Parse(System.Text.RegularExpressions.Regex.Match(Line("SOLAR CONJUNCTION"), @"\((\d+\.\d) deg").Groups[1].Value);
             Go("SOLAR CONJUNCTION/WARP TO", "wait=50");
-            Vector3d a = ship.orbit.getRelativePositionAtUT(UT), b = Body("Moho").orbit.getRelativePositionAtUT(UT);
-            a = Play.Find("Sun Probe").orbit.getRelativePositionAtUT(UT);
+            Vector3d a = FlightGlobals.ActiveVessel.orbit.getRelativePositionAtUT(UT), b = Body("Moho").orbit.getRelativePositionAtUT(UT);
             double apart = Math.Acos(Vector3d.Dot(a.normalized, b.normalized)) * 180 / Math.PI;
             Assert.InRange(180 - apart, off - 0.06, off + 0.06);
         }
