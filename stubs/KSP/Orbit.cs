@@ -217,7 +217,6 @@ public class Orbit
     double Entry(CelestialBody c, double t0, double t1)
     {
         const int N = 2000;
-        if (!(t1 > t0) || double.IsInfinity(t1)) t1 = Math.Min(t1, t0 + 3e8);
         double soi = c.sphereOfInfluence;
         Func<double, double> gap = t => (getRelativePositionAtUT(t) - c.orbit.getRelativePositionAtUT(t)).magnitude - soi;
         bool armed = gap(t0) > 0;
