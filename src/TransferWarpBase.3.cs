@@ -94,7 +94,7 @@ namespace TransferWarp
                 if(pass==0) { times.AddRange(nodeTimes); times.Add(t90); }
                 else
                     // 9 spread candidates
-                    for(int f=1; f<=9; f++) times.Add(tFrom + (tTo-tFrom)*f/(MinWarpAhead));
+                    for(int f=1; f<=9; f++) times.Add(tFrom + (tTo-tFrom)*f/10.0);
                 foreach(double tn1 in times)
                 {
                     // SolveNode2 changes job.path and job.tCa, so each candidate starts again from
@@ -164,7 +164,7 @@ namespace TransferWarp
             yield return null;
             Orbit preN = node.patch, postN = node.nextPatch;
             if(preN == null || postN == null)
-            { res.error = "Node not placed: the game doesn't predict the path that far (upgrade the Tracking Station)."; yield break; }
+            { node.RemoveSelf(); madeNodes.Remove(node); res.error = "Node not placed: the game doesn't predict the path that far (upgrade the Tracking Station)."; yield break; }
             // gN is the world-space effect of 1 m/s along the node's normal axis; gP below is the
             // same for its prograde axis.
             Vector3d gN = postN.getOrbitalVelocityAtUT(t) - preN.getOrbitalVelocityAtUT(t);
@@ -182,7 +182,7 @@ namespace TransferWarp
             // Under 1 mm/s means the probe burn had no readable effect, so the axis sign can't be
             // trusted.
             if(gN.magnitude < 1e-3 || (needP && gP.magnitude < 1e-3))
-            { res.error = "Node not placed: couldn't read how the game orients it."; yield break; }
+            { node.RemoveSelf(); madeNodes.Remove(node); res.error = "Node not placed: couldn't read how the game orients it."; yield break; }
             // The signed magnitude is projected onto the probed axis; e.g. xN = 12 with dirN
             // pointing opposite gN gives nodeN = -12, shown as anti-normal.
             double nodeN = xN * Vector3d.Dot(dirN, gN.normalized);

@@ -258,9 +258,9 @@ namespace TransferWarp
                     {
                         double ntb = tb + (q == 0 ? sb : q == 1 ? -sb : 0);
                         double ntof = tof + (q == 2 ? st : q == 3 ? -st : 0);
-                        // Clamped to the same lower bounds as the grid, so refinement never moves
-                        // the burn into the past or below 60 s of flight.
-                        ntb = Math.Max(tbMin, ntb); ntof = Math.Max(60.0, ntof);
+                        // Clamped to the same bounds as the grid, so refinement never moves the
+                        // burn into the past or past the patch end, or below 60 s of flight.
+                        ntb = Math.Max(tbMin, Math.Min(patchEnd, ntb)); ntof = Math.Max(60.0, ntof);
                         double c; double rp2; Vector3d a1, a2;
                         if (RvEvaluate(so, to, main, now, ntb, ntof, pc.dir, pc.M, pc.br,
                                        rpMin, soiLimit, out c, out a1, out a2, out rp2) && c < cost - 1e-6)
@@ -320,12 +320,12 @@ namespace TransferWarp
                 yield return null; yield return null;
                 Orbit pre = node.patch, post = node.nextPatch;
                 if (pre == null || post == null)
-                { res.error = "Node not placed: the game doesn't predict the path that far (upgrade the Tracking Station)."; yield break; }
+                { node.RemoveSelf(); madeNodes.Remove(node); res.error = "Node not placed: the game doesn't predict the path that far (upgrade the Tracking Station)."; yield break; }
                 // The axes are taken at the node time, so their directions match the planned burn
                 // vector at that moment.
                 g[k] = post.getOrbitalVelocityAtUT(t) - pre.getOrbitalVelocityAtUT(t);
                 if (g[k].magnitude < 1e-3)
-                { res.error = "Node not placed: couldn't read how the game orients it."; yield break; }
+                { node.RemoveSelf(); madeNodes.Remove(node); res.error = "Node not placed: couldn't read how the game orients it."; yield break; }
             }
             // The projections assume the three read axes are at right angles; the components go in
             // the game's (radial, normal, prograde) order.
