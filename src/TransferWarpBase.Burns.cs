@@ -13,7 +13,7 @@ namespace TransferWarp
     {
         void RecalculateOrbitMode()
         {
-            lastCalc2 = Time.realtimeSinceStartup;
+            lastOrbitCalc = Time.realtimeSinceStartup;
             rows.Clear();
             orbitMessage = null;
 
@@ -660,7 +660,7 @@ namespace TransferWarp
         /// the reference normal nRef, and eV is nRef with its component along vrel removed.
         /// When nRef ∥ vrel no safe frame exists.
         /// </summary>
-        private static bool BAxes(Vector3d vrel, Vector3d nRef, out Vector3d eH, out Vector3d eV)
+        private static bool BPlaneAxes(Vector3d vrel, Vector3d nRef, out Vector3d eH, out Vector3d eV)
         {
             eH = Vector3d.zero;
             eV = Vector3d.zero;
@@ -683,7 +683,7 @@ namespace TransferWarp
         /// <summary>Coroutine: Newton solve for a node burn along dirN=(r×v)/|r×v| and dirP=v/|v| that puts the
         /// closest approach at the B-plane offset for a periapsis of 98% of the target's radius, in the reference
         /// plane. The offset is rescaled from the measured periapsis up to four times.</summary>
-        private System.Collections.IEnumerator SolveNode2(Node2Job j)
+        private System.Collections.IEnumerator SolveAimBurn(AimJob j)
         {
             j.ok = false;
             j.rp = 0;
@@ -699,7 +699,7 @@ namespace TransferWarp
 
             if (!NodeMiss(j.scratch, tO, j.parent, rn, vn, Vector3d.zero, j.tn, horizon, j.tCa, out Vector3d m0, out Vector3d vr0, out double tc0)) yield break;
             double v0 = vr0.magnitude;
-            if (!BAxes(vr0, j.nRef, out Vector3d eH0, out Vector3d eV0)) yield break;
+            if (!BPlaneAxes(vr0, j.nRef, out Vector3d eH0, out Vector3d eV0)) yield break;
             double muT = j.target.gravParameter;
             double radT = j.target.Radius;
             double rpAim = radT * 0.98;
@@ -724,7 +724,7 @@ namespace TransferWarp
                     if (!NodeMiss(j.scratch, tO, j.parent, rn, vn, j.dirN * xN + j.dirP * xP, j.tn, horizon, hintT,
                         out Vector3d m, out Vector3d vr, out double tc)) yield break;
                     hintT = tc;
-                    if (!BAxes(vr, j.nRef, out Vector3d eH, out Vector3d eV)) yield break;
+                    if (!BPlaneAxes(vr, j.nRef, out Vector3d eH, out Vector3d eV)) yield break;
                     double a = Vector3d.Dot(m, eH);
                     double b = Vector3d.Dot(m, eV);
                     double f1 = a - bA;
@@ -741,8 +741,8 @@ namespace TransferWarp
                             out Vector3d m1, out Vector3d v1, out double t1)) yield break;
                         if (!NodeMiss(j.scratch, tO, j.parent, rn, vn, j.dirN * xN + j.dirP * (xP + eps), j.tn, horizon, hintT,
                             out Vector3d m2, out Vector3d v2, out double t2)) yield break;
-                        if (!BAxes(v1, j.nRef, out Vector3d e1H, out Vector3d e1V)) yield break;
-                        if (!BAxes(v2, j.nRef, out Vector3d e2H, out Vector3d e2V)) yield break;
+                        if (!BPlaneAxes(v1, j.nRef, out Vector3d e1H, out Vector3d e1V)) yield break;
+                        if (!BPlaneAxes(v2, j.nRef, out Vector3d e2H, out Vector3d e2V)) yield break;
                         j11 = (Vector3d.Dot(m1, e1H) - a) / eps;
                         j21 = (Vector3d.Dot(m1, e1V) - b) / eps;
                         j12 = (Vector3d.Dot(m2, e2H) - a) / eps;
@@ -783,7 +783,7 @@ namespace TransferWarp
         /// <summary>Plane burn at tA along the orbit normal, sized by secant steps so that the relative velocity
         /// at the closest approach leaves the reference plane by 0.8° on its current side. Skipped when it is
         /// already within 1°. mid receives the orbit after the plane burn.</summary>
-        private static bool PlaneStage(Node2Job job, double tA, Orbit mid, out double xPlane, out Vector3d dirPlane, out double tcNew)
+        private static bool PlaneStage(AimJob job, double tA, Orbit mid, out double xPlane, out Vector3d dirPlane, out double tcNew)
         {
             xPlane = 0;
             dirPlane = Vector3d.zero;
@@ -838,7 +838,7 @@ namespace TransferWarp
         }
 
         /// <summary>Applies a solved plan to a pre-node copy: optional plane burn at its UT, then the node.</summary>
-        private static void BuildPostOrbits(Orbit pre, Node2Plan p, CelestialBody frame, Orbit mid, Orbit post)
+        private static void BuildPostOrbits(Orbit pre, TunePlan p, CelestialBody frame, Orbit mid, Orbit post)
         {
             // The plane burn is applied before the node, so the node's state is read from the mid
             // orbit when one exists.
@@ -856,9 +856,9 @@ namespace TransferWarp
         }
 
         /// <summary>Scores a converged single-burn or two-stage plan: total burn plus a heavy inclination bill.</summary>
-        private static Node2Plan MakePlan(Node2Job job, bool plane, double tA, double xA, Vector3d dA)
+        private static TunePlan MakePlan(AimJob job, bool plane, double tA, double xA, Vector3d dA)
         {
-            Node2Plan p = new Node2Plan();
+            TunePlan p = new TunePlan();
             double cost = Math.Sqrt(job.xN * job.xN + job.xP * job.xP) + (plane ? Math.Abs(xA) : 0);
             p.hasPlane = plane;
             p.tPlane = tA;

@@ -24,8 +24,8 @@ namespace TransferWarp
             double r1m = r1.magnitude, r2m = r2.magnitude;
             if (c < 1.0 || tof <= 0.0) return false;
 
-            double s, cos;
-            LamGeometry(r1, r2, out s, out cos);
+            double s, ll;
+            LamGeometry(r1, r2, out s, out ll);
 
             Vector3d ih = r1 / r1m, jh = r2 / r2m;
             Vector3d h = Vector3d.Cross(ih, jh);
@@ -36,9 +36,9 @@ namespace TransferWarp
             Vector3d it1, it2;
             if (Vector3d.Dot(h, nref) < 0.0)
             {
-                // Reversing the sign of cos here and for retrograde below makes the solver take
+                // Reversing the sign of ll here and for retrograde below makes the solver take
                 // the other-way-round transfer; applying both flips cancels out.
-                cos = -cos;                 // plane flip: count the long way round
+                ll = -ll;                 // plane flip: count the long way round
                 it1 = Vector3d.Cross(ih, h);
                 it2 = Vector3d.Cross(jh, h);
             }
@@ -49,13 +49,13 @@ namespace TransferWarp
             }
             if (!prograde)
             {
-                cos = -cos;
+                ll = -ll;
                 it1 = -it1;
                 it2 = -it2;
             }
-            // cos of exactly plus or minus one means r1 and r2 are collinear with the focus, where
+            // ll of exactly plus or minus one means r1 and r2 are collinear with the focus, where
             // the transfer plane is undefined.
-            if (Math.Abs(cos) >= 1.0) return false;
+            if (Math.Abs(ll) >= 1.0) return false;
 
             // Time of flight made dimensionless with s, so the bounds below do not depend on the
             // body's mu or the orbit's size.
@@ -65,31 +65,31 @@ namespace TransferWarp
             {
                 // This is the dimensionless time at x = 1, the parabolic limit; any
                 // single-revolution ellipse needs T above it.
-                double Tmax = (2.0 / 3.0) * (1.0 - cos * cos * cos);
+                double Tmax = (2.0 / 3.0) * (1.0 - ll * ll * ll);
                 if (T <= Tmax) return false;
-                x = LamBisect(cos, 0, T, -1.0 + 1e-12, 1.0 - 1e-12, true);
+                x = LamBisect(ll, 0, T, -1.0 + 1e-12, 1.0 - 1e-12, true);
             }
             else
             {
                 double xt;
                 // Multi-revolution solutions exist only above a minimum time, reached at xt;
                 // branch 0 searches the side of xt below it and branch 1 the side above.
-                double Tmin = LamTmin(cos, M, out xt);
+                double Tmin = LamTmin(ll, M, out xt);
                 if (T < Tmin) return false;
-                x = branch == 0 ? LamBisect(cos, M, T, -1.0 + 1e-12, xt, true)
-                                : LamBisect(cos, M, T, xt, 1.0 - 1e-12, false);
+                x = branch == 0 ? LamBisect(ll, M, T, -1.0 + 1e-12, xt, true)
+                                : LamBisect(ll, M, T, xt, 1.0 - 1e-12, false);
             }
 
-            double y = Math.Sqrt(1.0 - cos * cos * (1.0 - x * x));
+            double y = Math.Sqrt(1.0 - ll * ll * (1.0 - x * x));
             double vr = Math.Sqrt(mu * s / 2.0);
             double q = (r1m - r2m) / c;
             // Clamped at zero so rounding cannot take the root of a tiny negative number when |r1m
             // - r2m| is almost equal to the chord.
             double qs = Math.Sqrt(Math.Max(0.0, 1.0 - q * q));
-            double A1 = vr * (cos * y - x - q * (cos * y + x)) / r1m;
-            double A2 = -vr * (cos * y - x + q * (cos * y + x)) / r2m;
-            double B1 = vr * qs * (y + cos * x) / r1m;
-            double B2 = vr * qs * (y + cos * x) / r2m;
+            double A1 = vr * (ll * y - x - q * (ll * y + x)) / r1m;
+            double A2 = -vr * (ll * y - x + q * (ll * y + x)) / r2m;
+            double B1 = vr * qs * (y + ll * x) / r1m;
+            double B2 = vr * qs * (y + ll * x) / r2m;
             v1 = ih * A1 + it1 * B1;
             v2 = jh * A2 + it2 * B2;
             return true;

@@ -14,13 +14,13 @@ namespace TransferWarp
         // there and at spread times across the window, and keeps the best
         // scoring plan. Iterator: yields between its many evaluations so the
         // planning never freezes the screen; result array gets the plan or null.
-        IEnumerator PlanNodes(Node2Job job, double tFrom, double tTo, Node2Plan[] result)
+        IEnumerator PlanNodes(AimJob job, double tFrom, double tTo, TunePlan[] result)
         {
             result[0] = null;
             if(tTo <= tFrom) yield break;
             Orbit original = job.path;
             double origTca = job.tCa;
-            Node2Plan best = null;
+            TunePlan best = null;
             Orbit mid = new Orbit();
             Orbit tOrb = job.target.orbit;
             // Normal of the target's orbital plane, taken at the original closest approach so
@@ -97,7 +97,7 @@ namespace TransferWarp
                     for(int f=1; f<=9; f++) times.Add(tFrom + (tTo-tFrom)*f/10.0);
                 foreach(double tn1 in times)
                 {
-                    // SolveNode2 changes job.path and job.tCa, so each candidate starts again from
+                    // SolveAimBurn changes job.path and job.tCa, so each candidate starts again from
                     // the original path; this is restored again after the loop so the caller sees
                     // its own orbit.
                     job.path = original; job.tCa = origTca;
@@ -109,16 +109,16 @@ namespace TransferWarp
                     {
                         double tA = job.tn;
                         job.path = mid; job.tCa = tcA; job.tn = t90;
-                        IEnumerator two = SolveNode2(job);
+                        IEnumerator two = SolveAimBurn(job);
                         while(two.MoveNext()) yield return null;
-                        Node2Plan withPlane = MakePlan(job, true, tA, xA, dA);
+                        TunePlan withPlane = MakePlan(job, true, tA, xA, dA);
                         if(job.ok && (best==null || withPlane.score<best.score)) best = withPlane;
                         job.path = original; job.tCa = origTca; job.tn = tA;
                     }
-                    IEnumerator one = SolveNode2(job);
+                    IEnumerator one = SolveAimBurn(job);
                     while(one.MoveNext()) yield return null;
                     if(!job.ok) continue;
-                    Node2Plan cand = MakePlan(job, false, 0, 0, Vector3d.zero);
+                    TunePlan cand = MakePlan(job, false, 0, 0, Vector3d.zero);
                     // A lower score is better; a candidate that fails (job.ok false) never
                     // replaces the best one.
                     if(best==null || cand.score<best.score) best = cand;
@@ -197,7 +197,7 @@ namespace TransferWarp
             res.ok = true;
         }
 
-        IEnumerator CreateNodes(Vessel v, CelestialBody target, double tb, double dv1, Node2Plan plan,
+        IEnumerator CreateNodes(Vessel v, CelestialBody target, double tb, double dv1, TunePlan plan,
                                 List<CelestialBody> expected)
         {
             // Earlier nodes of this add-on are removed before planning anew; a failing removal is
@@ -406,7 +406,7 @@ namespace TransferWarp
             string failNote = null;
             bool accepted = false;
             double accTb = 0, accDv = 0;
-            Node2Plan accPlan = null;
+            TunePlan accPlan = null;
 
             // Each tier widens the allowed miss distance, 3, 6 then 12 target spheres of
             // influence, and tries up to 10 new, non-duplicate candidates.
@@ -489,18 +489,18 @@ namespace TransferWarp
                     CelestialBody c1 = SoiConflict(pre, main, ctb, tEnd1, target, null);
                     if(c1 != null) { conflictBody = c1; continue; }
 
-                    Node2Plan plan = null;          // stays null for transfer-only mode
+                    TunePlan plan = null;          // stays null for transfer-only mode
                     if(fullPlan)
                     {
                         double span1 = tEnd1 - ctb;
                         // The fine-tune burns need at least 5 min between node 1 and the
                         // encounter.
                         if(span1 < 300.0) { failNote = "Too little time between the burn and the encounter for the fine-tune burns."; continue; }
-                        Node2Job job = new Node2Job();
+                        AimJob job = new AimJob();
                         job.path = pre; job.scratch = scratch; job.post = post; job.hyp = hyp2;
                         job.parent = main; job.target = target; job.nRef = nRef;
                         job.tCa = ap1.tCa;
-                        Node2Plan[] res = { null };
+                        TunePlan[] res = { null };
                         // The window keeps margins from both ends, at least 60 s each, so tune
                         // burns don't crowd node 1 or the sphere of influence entry.
                         IEnumerator pn = PlanNodes(job, ctb + Math.Max(60.0, 0.01*span1),

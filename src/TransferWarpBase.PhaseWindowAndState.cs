@@ -293,11 +293,11 @@ namespace TransferWarp
         private readonly List<BodyRow> rows = new List<BodyRow>();
 
         private string yourMain = "";
-        private float lastCalc2 = -10f;
+        private float lastOrbitCalc = -10f;
         private bool fullPlan = true;
         private readonly List<RvRow> rvRows = new List<RvRow>();
         private string rvActiveName = "";
-        private float lastCalc3 = -10f;
+        private float lastRendezvousCalc = -10f;
 
         private string searchBody = "";
 
@@ -309,7 +309,7 @@ namespace TransferWarp
 
         private readonly List<WtRow> wtRows = new List<WtRow>();
         private string wtStatus = "";
-        private float lastCalc4 = -10f;
+        private float lastWarpToCalc = -10f;
         private float lastWarpCheck = -10f;
         private readonly List<WtObj> wtObjs = new List<WtObj>();
         private readonly List<string> wtMoonNames = new List<string>();
@@ -378,7 +378,7 @@ namespace TransferWarp
             public double incl;
         }
 
-        private class Node2Job
+        private class AimJob
         {
             public Orbit path;
             public Orbit scratch;
@@ -398,7 +398,7 @@ namespace TransferWarp
             public Vector3d dirP;
         }
 
-        private class Node2Plan
+        private class TunePlan
         {
             public bool hasPlane;
             public double tPlane;

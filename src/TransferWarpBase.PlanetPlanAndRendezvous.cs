@@ -58,7 +58,7 @@ namespace TransferWarp
             bool accepted = false;
             double accTb = 0.0;
             double accDv = 0.0;
-            Node2Plan accPlan = null;
+            TunePlan accPlan = null;
 
             for (int k = 0; k < 6 && !accepted; k++)
             {
@@ -279,10 +279,10 @@ namespace TransferWarp
                     continue;
                 }
 
-                Node2Plan plan = null;
+                TunePlan plan = null;
                 if (fullPlan)
                 {
-                    Node2Job job = new Node2Job();
+                    AimJob job = new AimJob();
                     job.path = pre;
                     job.scratch = scratch;
                     job.post = post;
@@ -293,7 +293,7 @@ namespace TransferWarp
                     job.tCa = ap1.tCa;
                     // A one-element array carries the result out of the PlanNodes coroutine,
                     // because iterators can't have out parameters.
-                    Node2Plan[] res = new Node2Plan[1];
+                    TunePlan[] res = new TunePlan[1];
                     // The fine-tune window is kept away from both ends: at least 1800 s or 0.4% of
                     // the span after exit, and at least 900 s or 0.2% before the encounter.
                     IEnumerator pn = PlanNodes(job, tExit + System.Math.Max(1800.0, 0.004 * span), tEnd1 - System.Math.Max(900.0, 0.002 * span), res);
@@ -436,7 +436,7 @@ namespace TransferWarp
         // the active-target status.
         private void RecalculateRendezvous()
         {
-            lastCalc3 = Time.realtimeSinceStartup;
+            lastRendezvousCalc = Time.realtimeSinceStartup;
             rvRows.Clear();
             rvMessage = null;
             rvActiveWhy = null;
@@ -747,7 +747,7 @@ namespace TransferWarp
             double s, ll0;
             LamGeometry(r1, r2, out s, out ll0);
             // Normalized flight time, tof·sqrt(2μ/s³), so it can be compared with Tmin values.
-            double lambda = System.Math.Sqrt(2.0 * mu / (s * s * s)) * tof;
+            double T = System.Math.Sqrt(2.0 * mu / (s * s * s)) * tof;
             int kv = 0;
             while (kv < 6)
             {
@@ -756,7 +756,7 @@ namespace TransferWarp
                 // Each revolution count M is allowed while the normalized time still reaches the
                 // minimum T for M; the count stops rising at the first M that doesn't fit, or at
                 // 6.
-                if (lambda >= tm) { kv++; continue; }
+                if (T >= tm) { kv++; continue; }
                 break;
             }
             return kv;

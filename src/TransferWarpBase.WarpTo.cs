@@ -65,9 +65,9 @@ namespace TransferWarp
 
         private void RecalculateWarpTo()
         {
-            // The time of this rebuild is kept here. The draw code sets lastCalc4 to -10 to mark
+            // The time of this rebuild is kept here. The draw code sets lastWarpToCalc to -10 to mark
             // the list as stale.
-            lastCalc4 = Time.realtimeSinceStartup;
+            lastWarpToCalc = Time.realtimeSinceStartup;
             wtRows.Clear();
             wtMessage = null;
             wtGlobalWhy = null;
@@ -104,15 +104,15 @@ namespace TransferWarp
             // The target's orbit only counts when it is around the same body as the ship.
             ITargetable tgt = ship.targetObject;
 
-            Orbit manOrbit = null;
+            Orbit targetOrbit = null;
 
             if (tgt != null)
             {
-                try { manOrbit = tgt.GetOrbit(); } catch (Exception) { manOrbit = null; }
+                try { targetOrbit = tgt.GetOrbit(); } catch (Exception) { targetOrbit = null; }
 
                 // The target's orbit is dropped when it is around a different body, since its
                 // positions would be relative to another centre.
-                if (manOrbit != null && manOrbit.referenceBody != host) manOrbit = null;
+                if (targetOrbit != null && targetOrbit.referenceBody != host) targetOrbit = null;
             }
 
                 wtObjs.Clear();
@@ -168,7 +168,7 @@ namespace TransferWarp
                 // childOnShip ends up as the planet under the star on whose branch the ship sits.
                 // It stays null when the ship orbits the star directly.
                 if (host != top) { childOnShip = host; int ssteps = 0; while (childOnShip.referenceBody != null && childOnShip.referenceBody != top && ssteps++ < 8) childOnShip = childOnShip.referenceBody; }
-                List<CelestialBody> planetsLis = new List<CelestialBody>();
+                List<CelestialBody> planets = new List<CelestialBody>();
                 wtPlanetNames.Clear();
 
                 for (int i = 0; i < top.orbitingBodies.Count; i++)
@@ -177,12 +177,12 @@ namespace TransferWarp
                     // The ship's own planet is left out, since a conjunction with it makes no
                     // sense.
                     if (p == childOnShip || p.orbit == null) continue;
-                    planetsLis.Add(p);
+                    planets.Add(p);
                     wtPlanetNames.Add(p.bodyName);
                 }
 
             // ----------------------------------- the object to hold the ship with
-            Orbit cOrb = manOrbit;
+            Orbit cOrb = targetOrbit;
             string cName = tgt != null ? tgt.GetName() : null;
 
             if (closeSel != "MY TARGET")
@@ -222,12 +222,12 @@ namespace TransferWarp
             if (planeSel == "EQUATOR") { }
             else if (planeSel == "MY TARGET")
             {
-                if (manOrbit != null) { planeOrb = manOrbit; planeWho = tgt.GetName(); }
+                if (targetOrbit != null) { planeOrb = targetOrbit; planeWho = tgt.GetName(); }
                 else noPlane = "Set a target first";
             }
             else if (planeSel.StartsWith("AUTO"))
             {
-                if (manOrbit != null) { planeOrb = manOrbit; planeWho = tgt.GetName(); }
+                if (targetOrbit != null) { planeOrb = targetOrbit; planeWho = tgt.GetName(); }
                 // otherwise the equator.
             }
             else
@@ -260,8 +260,8 @@ namespace TransferWarp
                 if (landedBlock != null) WtFail(row, landedBlock);
                 else if (leavesSoon && orbit.nextPatch != null && orbit.nextPatch.referenceBody != host)
                 {
-                    CelestialBody D2 = orbit.nextPatch.referenceBody;
-                    WtFound(row, orbit.EndUT, (D2.referenceBody == host ? "Enter " : "Leave to ") + D2.bodyName);
+                    CelestialBody nextBody = orbit.nextPatch.referenceBody;
+                    WtFound(row, orbit.EndUT, (nextBody.referenceBody == host ? "Enter " : "Leave to ") + nextBody.bodyName);
                 }
                 else WtFail(row, ship.patchedConicSolver == null ? "Needs patched conics (Tracking Station)" : "You stay in this sphere of influence");
 
@@ -334,12 +334,12 @@ namespace TransferWarp
                 Vector3d uq = v - refNormal * Vector3d.Dot(refNormal, v);
                 // This is the sun's own drift in angle around the axis per second, measured over
                 // one hour.
-                double uy = Math.Atan2(Vector3d.Dot(refNormal, Vector3d.Cross(uo, uq)), Vector3d.Dot(uo, uq)) / 3600.0;
-                // ut is the rate of the local day. For example, a 21600 s spin with a slow sun
+                double sunRate = Math.Atan2(Vector3d.Dot(refNormal, Vector3d.Cross(uo, uq)), Vector3d.Dot(uo, uq)) / 3600.0;
+                // dayRate is the rate of the local day. For example, a 21600 s spin with a slow sun
                 // drift gives a day of about 21600 s, and sunEnd then lands about 45360 s ahead.
-                double ut = Math.Abs(spin.omega - uy);
+                double dayRate = Math.Abs(spin.omega - sunRate);
                 // a little over two local days
-                if (ut > 1e-12) sunEnd = U0 + 2.1 * 2 * Math.PI / ut; else why = "No day and night here";
+                if (dayRate > 1e-12) sunEnd = U0 + 2.1 * 2 * Math.PI / dayRate; else why = "No day and night here";
             }
             else if (!closed)
             {
@@ -351,19 +351,19 @@ namespace TransferWarp
             }
 
             {
-                WtRow row2 = default;
-                row2 = WtAddTo(wtRows, "SUN", "SUNRISE");
-                if (why != null) WtFail(row2, why); else if (FirstCrossing(t => sun.Elev(t), from, sunEnd, 720, false, 1, out double riseUT)) WtFound(row2, riseUT, landed ? "The sun comes up" : "You leave the shadow"); else WtFail(row2, landed ? "None in the next " + FormatShort(sunEnd - U0) : "You're never in shadow");
-                row2 = WtAddTo(wtRows, "SUN", "SUNSET");
-                if (why != null) WtFail(row2, why); else if (FirstCrossing(t => sun.Elev(t), from, sunEnd, 720, false, -1, out double setUT)) WtFound(row2, setUT, landed ? "The sun goes down" : "You enter the shadow"); else WtFail(row2, landed ? "None in the next " + FormatShort(sunEnd - U0) : "You never enter the shadow");
-                row2 = WtAddTo(wtRows, "SUN", "LOCAL NOON");
-                if (why != null) WtFail(row2, why); else if (FirstExtremum(t => sun.Overhead(t), from, sunEnd, 720, true, out double noonUT, out _)) WtFound(row2, noonUT, landed ? "The sun is highest" : "You are on the sunward side"); else WtFail(row2, "Not found");
-                row2 = WtAddTo(wtRows, "SUN", "LOCAL MIDNIGHT");
-                if (why != null) WtFail(row2, why); else if (FirstExtremum(t => sun.Overhead(t), from, sunEnd, 720, false, out double midUT, out _)) WtFound(row2, midUT, landed ? "The sun is lowest" : "You are on the night side"); else WtFail(row2, "Not found");
+                WtRow row;
+                row = WtAddTo(wtRows, "SUN", "SUNRISE");
+                if (why != null) WtFail(row, why); else if (FirstCrossing(t => sun.Elev(t), from, sunEnd, 720, false, 1, out double riseUT)) WtFound(row, riseUT, landed ? "The sun comes up" : "You leave the shadow"); else WtFail(row, landed ? "None in the next " + FormatShort(sunEnd - U0) : "You're never in shadow");
+                row = WtAddTo(wtRows, "SUN", "SUNSET");
+                if (why != null) WtFail(row, why); else if (FirstCrossing(t => sun.Elev(t), from, sunEnd, 720, false, -1, out double setUT)) WtFound(row, setUT, landed ? "The sun goes down" : "You enter the shadow"); else WtFail(row, landed ? "None in the next " + FormatShort(sunEnd - U0) : "You never enter the shadow");
+                row = WtAddTo(wtRows, "SUN", "LOCAL NOON");
+                if (why != null) WtFail(row, why); else if (FirstExtremum(t => sun.Overhead(t), from, sunEnd, 720, true, out double noonUT, out _)) WtFound(row, noonUT, landed ? "The sun is highest" : "You are on the sunward side"); else WtFail(row, "Not found");
+                row = WtAddTo(wtRows, "SUN", "LOCAL MIDNIGHT");
+                if (why != null) WtFail(row, why); else if (FirstExtremum(t => sun.Overhead(t), from, sunEnd, 720, false, out double midUT, out _)) WtFound(row, midUT, landed ? "The sun is lowest" : "You are on the night side"); else WtFail(row, "Not found");
 
-                row2 = WtAddTo(wtRows, "SUN", "MOON ECLIPSE (START)");
-                if (why != null) WtFail(row2, why);
-                else if (shipMoons.Count == 0) WtFail(row2, host.bodyName + " has no moons");
+                row = WtAddTo(wtRows, "SUN", "MOON ECLIPSE (START)");
+                if (why != null) WtFail(row, why);
+                else if (shipMoons.Count == 0) WtFail(row, host.bodyName + " has no moons");
                 else
                 {
                     // An empty eclMoon means any moon.
@@ -398,104 +398,104 @@ namespace TransferWarp
                         }
                         else ec.why = "None in the next " + FormatShort(ecEnd - U0);
                     }
-                    if (ec.why != null) WtFail(row2, ec.why); else WtFound(row2, ec.ut, ec.detail);
+                    if (ec.why != null) WtFail(row, ec.why); else WtFound(row, ec.ut, ec.detail);
                 }
 
-                row2 = WtAddTo(wtRows, "SUN", "SOLAR CONJUNCTION");
-                if (planetsLis.Count == 0) WtFail(row2, "No other planets");
+                row = WtAddTo(wtRows, "SUN", "SOLAR CONJUNCTION");
+                if (planets.Count == 0) WtFail(row, "No other planets");
                 else
                 {
-                    // wtPlanetNames and planetsLis are filled in the same loop, so one index
+                    // wtPlanetNames and planets are filled in the same loop, so one index
                     // points to the same planet in both.
                     int pi = conjPlanet == "" ? 0 : FindIdx(wtPlanetNames, conjPlanet);
-                    if (pi < 0 || pi >= planetsLis.Count) pi = 0;
-                    CelestialBody P2 = planetsLis[pi];
-                    conjPlanet = P2.bodyName;
+                    if (pi < 0 || pi >= planets.Count) pi = 0;
+                    CelestialBody planet = planets[pi];
+                    conjPlanet = planet.bodyName;
                     // The key names the viewer and the planet, because FindConjunction depends
                     // only on those two.
-                    string key = (childOnShip != null ? childOnShip.bodyName : "ship") + "|" + P2.bodyName;
+                    string key = (childOnShip != null ? childOnShip.bodyName : "ship") + "|" + planet.bodyName;
                     WtCache cj = conjCache;
                     bool keptCj = cj.key == key && Time.realtimeSinceStartup - cj.stamp < 10f && (cj.why != null || cj.ut > U0 + 1);
                     if (!keptCj)
                     {
                         cj.key = key; cj.stamp = Time.realtimeSinceStartup; cj.why = null; cj.detail = ""; cj.ut = 0;
-                        if (FindConjunction(childOnShip, orbit, P2, from, out double conjUT, out double off, out string w))
+                        if (FindConjunction(childOnShip, orbit, planet, from, out double conjUT, out double off, out string w))
                         {
                             cj.ut = conjUT;
-                            cj.detail = P2.bodyName + " behind the sun (" + off.ToString("0.0") + " deg off)";
+                            cj.detail = planet.bodyName + " behind the sun (" + off.ToString("0.0") + " deg off)";
                         }
                         else cj.why = w;
                     }
-                    if (cj.why != null) WtFail(row2, cj.why); else WtFound(row2, cj.ut, cj.detail);
+                    if (cj.why != null) WtFail(row, cj.why); else WtFound(row, cj.ut, cj.detail);
                 }
 
                 // The body's spin carries the landed ship's site through the target's orbit plane.
-                row2 = WtAddTo(wtRows, "LAUNCH", "LAUNCH WINDOW");
-                if (!landed) WtFail(row2, "Needs a landed ship");
-                else if (tgt == null) WtFail(row2, "Set a target first");
-                else if (manOrbit == null) WtFail(row2, "Target must orbit " + host.bodyName);
-                else if (Math.Abs(spin.omega) < 1e-9) WtFail(row2, "This body doesn't turn");
+                row = WtAddTo(wtRows, "LAUNCH", "LAUNCH WINDOW");
+                if (!landed) WtFail(row, "Needs a landed ship");
+                else if (tgt == null) WtFail(row, "Set a target first");
+                else if (targetOrbit == null) WtFail(row, "Target must orbit " + host.bodyName);
+                else if (Math.Abs(spin.omega) < 1e-9) WtFail(row, "This body doesn't turn");
                 else
                 {
-                    Vector3d nT = Vector3d.Cross(manOrbit.getRelativePositionAtUT(U0), manOrbit.getOrbitalVelocityAtUT(U0)).normalized;
+                    Vector3d nT = Vector3d.Cross(targetOrbit.getRelativePositionAtUT(U0), targetOrbit.getOrbitalVelocityAtUT(U0)).normalized;
                     // The search covers 1.1 turns of the body, so the site passes the plane at
                     // least once.
-                    double to_ = U0 + 1.1 * 2 * Math.PI / Math.Abs(spin.omega);
+                    double launchEnd = U0 + 1.1 * 2 * Math.PI / Math.Abs(spin.omega);
 
-                    if (FirstCrossing(t => Vector3d.Dot(spin.Pos(t), nT), from, to_, 720, false, 0, out double launchUT))
-                        WtFound(row2, launchUT, "Your site passes the orbit plane");
-                    else WtFail(row2, "Your site never lines up with it");
+                    if (FirstCrossing(t => Vector3d.Dot(spin.Pos(t), nT), from, launchEnd, 720, false, 0, out double launchUT))
+                        WtFound(row, launchUT, "Your site passes the orbit plane");
+                    else WtFail(row, "Your site never lines up with it");
                 }
             }
 
             // ------------------------------------------------------------- WARP TO TIME
 
             {
-                WtRow row2 = default;
-                row2 = WtAddTo(wtRows, "TIME", "WARP A SET TIME");
-                row2.input = "set";
+                WtRow row;
+                row = WtAddTo(wtRows, "TIME", "WARP A SET TIME");
+                row.input = "set";
                 // For example, 0 d 2 h 30 m gives 2 * 3600 + 30 * 60 = 9000 s from now.
-                double rs = ParseNum(setD) * DayLength + ParseNum(setH) * 3600 + ParseNum(setM) * 60;
-                if (rs <= 0) WtFail(row2, "Enter a time"); else WtFound(row2, U0 + rs, "");
+                double setSeconds = ParseNum(setD) * DayLength + ParseNum(setH) * 3600 + ParseNum(setM) * 60;
+                if (setSeconds <= 0) WtFail(row, "Enter a time"); else WtFound(row, U0 + setSeconds, "");
 
-                row2 = WtAddTo(wtRows, "TIME", "WARP TO A DATE");
-                row2.input = "date";
-                if (dateY.Trim().Length == 0 || dateD.Trim().Length == 0) WtFail(row2, "Enter a year and a day");
+                row = WtAddTo(wtRows, "TIME", "WARP TO A DATE");
+                row.input = "date";
+                if (dateY.Trim().Length == 0 || dateD.Trim().Length == 0) WtFail(row, "Enter a year and a day");
                 else
                 {
                     // Years and days count from 1, so year 1, day 1, 0:00 is UT 0.
                     double dateUT = (ParseNum(dateY) - 1) * YearLength + (ParseNum(dateD) - 1) * DayLength + ParseNum(dateH) * 3600 + ParseNum(dateM) * 60;
-                    if (dateUT <= U0) WtFail(row2, "That date has already passed"); else WtFound(row2, dateUT, DateText(dateUT));
+                    if (dateUT <= U0) WtFail(row, "That date has already passed"); else WtFound(row, dateUT, DateText(dateUT));
                 }
 
-                row2 = WtAddTo(wtRows, "TIME", "WARP N ORBITS");
-                row2.input = "orbits";
-                double rn = ParseNum(orbitsN);
+                row = WtAddTo(wtRows, "TIME", "WARP N ORBITS");
+                row.input = "orbits";
+                double orbitCount = ParseNum(orbitsN);
 
-                if (landedBlock != null) WtFail(row2, landedBlock);
-                else if (!closed) WtFail(row2, "Needs a closed orbit");
-                else if (rn <= 0) WtFail(row2, "Enter a number of orbits");
-                else if (leavesSoon && U0 + rn * orbit.period > endUT) WtFail(row2, leavesBlocked);
-                else WtFound(row2, U0 + rn * orbit.period, "One orbit = " + FormatShort(orbit.period));
+                if (landedBlock != null) WtFail(row, landedBlock);
+                else if (!closed) WtFail(row, "Needs a closed orbit");
+                else if (orbitCount <= 0) WtFail(row, "Enter a number of orbits");
+                else if (leavesSoon && U0 + orbitCount * orbit.period > endUT) WtFail(row, leavesBlocked);
+                else WtFound(row, U0 + orbitCount * orbit.period, "One orbit = " + FormatShort(orbit.period));
 
-                row2 = WtAddTo(wtRows, "TIME", "WARP TO MISSION TIME");
-                row2.input = "met";
-                double rp = ParseNum(missionDays) * DayLength + ParseNum(missionHours) * 3600 + ParseNum(missionMinutes) * 60;
+                row = WtAddTo(wtRows, "TIME", "WARP TO MISSION TIME");
+                row.input = "met";
+                double metSeconds = ParseNum(missionDays) * DayLength + ParseNum(missionHours) * 3600 + ParseNum(missionMinutes) * 60;
                 // The mission started at U0 - missionTime, and the wanted moment is that start
-                // plus rp.
-                double t = U0 - ship.missionTime + rp;
-                if (rp <= 0) WtFail(row2, "Enter a mission time");
-                else if (t <= U0) WtFail(row2, "Your mission is already past that");
-                else WtFound(row2, t, "");
+                // plus metSeconds.
+                double t = U0 - ship.missionTime + metSeconds;
+                if (metSeconds <= 0) WtFail(row, "Enter a mission time");
+                else if (t <= U0) WtFail(row, "Your mission is already past that");
+                else WtFound(row, t, "");
 
-                row2 = WtAddTo(wtRows, "POSITION", "WARP TO ALTITUDE");
-                row2.input = "alt";
+                row = WtAddTo(wtRows, "POSITION", "WARP TO ALTITUDE");
+                row.input = "alt";
                 double altM = ParseNum(altitudeKm) * 1000;
-                if (landedBlock != null) WtFail(row2, landedBlock);
-                else if (altM <= 0) WtFail(row2, "Enter an altitude");
+                if (landedBlock != null) WtFail(row, landedBlock);
+                else if (altM <= 0) WtFail(row, "Enter an altitude");
                 else if (FirstPatchCrossing(orbit, U0, 0, b => b.Radius + altM, out double altUT, out CelestialBody altBody))
-                    WtFound(row2, altUT, altBody.bodyName);
-                else WtFail(row2, "You never cross that altitude");
+                    WtFound(row, altUT, altBody.bodyName);
+                else WtFail(row, "You never cross that altitude");
             }
 
             double offs = OffsetSeconds();
@@ -545,11 +545,11 @@ namespace TransferWarp
             Ui.Header("WARP ENDS");
             GUILayout.BeginHorizontal();
 
-            // Setting lastCalc4 to -10 marks the list as stale, so the stop times are rebuilt with
+            // Setting lastWarpToCalc to -10 marks the list as stale, so the stop times are rebuilt with
             // the new side.
-            if (GUILayout.Button("EXACTLY AT", wtSide == 0 ? Ui.TabOn : Ui.Tab)) Defer(() => { wtSide = 0; lastCalc4 = -10f; });
-            if (GUILayout.Button("BEFORE", wtSide == 1 ? Ui.TabOn : Ui.Tab)) Defer(() => { wtSide = 1; lastCalc4 = -10f; });
-            if (GUILayout.Button("AFTER", wtSide == 2 ? Ui.TabOn : Ui.Tab)) Defer(() => { wtSide = 2; lastCalc4 = -10f; });
+            if (GUILayout.Button("EXACTLY AT", wtSide == 0 ? Ui.TabOn : Ui.Tab)) Defer(() => { wtSide = 0; lastWarpToCalc = -10f; });
+            if (GUILayout.Button("BEFORE", wtSide == 1 ? Ui.TabOn : Ui.Tab)) Defer(() => { wtSide = 1; lastWarpToCalc = -10f; });
+            if (GUILayout.Button("AFTER", wtSide == 2 ? Ui.TabOn : Ui.Tab)) Defer(() => { wtSide = 2; lastWarpToCalc = -10f; });
             GUILayout.EndHorizontal();
 
             GUILayout.BeginHorizontal();
@@ -572,22 +572,22 @@ namespace TransferWarp
 
             // The selections are folded away behind this button.
             if (GUILayout.Button(wtOptions ? "OPTIONS (moon, planet, approach, plane)     ^" : "OPTIONS (moon, planet, approach, plane)     v", Ui.Button))
-                Defer(() => { wtOptions = !wtOptions; openDrop = ""; lastCalc4 = -10f; });
+                Defer(() => { wtOptions = !wtOptions; openDrop = ""; lastWarpToCalc = -10f; });
 
             if (wtOptions)
             {
                 // Index 0 is "ANY", which is stored as an empty eclMoon.
                 DropdownRow("ECLIPSE BY MOON", "w_moon", eclMoon == "" ? "ANY" : eclMoon, wtMoonNames, eclMoon == "" ? 0 : FindIdx(wtMoonNames, eclMoon), i =>
-                { if (i >= 0 && i < wtMoonNames.Count) eclMoon = i == 0 ? "" : wtMoonNames[i]; lastCalc4 = -10f; });
+                { if (i >= 0 && i < wtMoonNames.Count) eclMoon = i == 0 ? "" : wtMoonNames[i]; lastWarpToCalc = -10f; });
 
                 DropdownRow("CONJUNCTION OF", "w_planet", conjPlanet == "" && wtPlanetNames.Count > 0 ? wtPlanetNames[0] : conjPlanet, wtPlanetNames, FindIdx(wtPlanetNames, conjPlanet), i =>
-                { if (i >= 0 && i < wtPlanetNames.Count) conjPlanet = wtPlanetNames[i];  lastCalc4 = -10f; });
+                { if (i >= 0 && i < wtPlanetNames.Count) conjPlanet = wtPlanetNames[i];  lastWarpToCalc = -10f; });
 
                 DropdownRow("APPROACH WITH", "w_close", closeSel, wtCloseNames, FindIdx(wtCloseNames, closeSel), i =>
-                { if (i >= 0 && i < wtCloseNames.Count) closeSel = wtCloseNames[i];  lastCalc4 = -10f; });
+                { if (i >= 0 && i < wtCloseNames.Count) closeSel = wtCloseNames[i];  lastWarpToCalc = -10f; });
 
                 DropdownRow("NODE PLANE", "w_plane", planeSel, wtPlaneNames, FindIdx(wtPlaneNames, planeSel), i =>
-                { if (i >= 0 && i < wtPlaneNames.Count) planeSel = wtPlaneNames[i];  lastCalc4 = -10f; });
+                { if (i >= 0 && i < wtPlaneNames.Count) planeSel = wtPlaneNames[i];  lastWarpToCalc = -10f; });
             }
 
             // The list scrolls, so a long list does not push the window off the screen.

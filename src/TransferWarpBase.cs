@@ -23,7 +23,7 @@ namespace TransferWarp
         ApplicationLauncherButton button;
         Texture2D icon;
         bool show;
-        bool inFlightC;
+        bool inFlightCached;
         double nowUT;
         int fromIdx;
         int toIdx;
@@ -203,7 +203,7 @@ namespace TransferWarp
             }
             // Forces the orbit list to recompute on the next update, because -10 is always more
             // than 0.5 seconds in the past.
-            lastCalc2 = -10f;
+            lastOrbitCalc = -10f;
         }
 
         void RebuildTargets()
@@ -243,9 +243,9 @@ namespace TransferWarp
         {
             mode = m;
             dirty = true;
-            lastCalc2 = -10f;
-            lastCalc3 = -10f;
-            lastCalc4 = -10f;
+            lastOrbitCalc = -10f;
+            lastRendezvousCalc = -10f;
+            lastWarpToCalc = -10f;
             wtStatus = "";
             openDrop = "";
             ClearResults();
@@ -268,10 +268,10 @@ namespace TransferWarp
             // is skipped.
             if (!show) return;
 
-            inFlightC = InFlight;
+            inFlightCached = InFlight;
             // Outside flight only the planet-to-planet mode can be drawn. The mode is static, so
             // this also resets the mode kept for the next time flight is entered.
-            if (!inFlightC) mode = 0;
+            if (!inFlightCached) mode = 0;
             nowUT = Planetarium.GetUniversalTime();
 
             if (mode == 0)
@@ -284,15 +284,15 @@ namespace TransferWarp
             }
             else if (mode == 1)
             {
-                if (Time.realtimeSinceStartup - lastCalc2 > 0.5f)
+                if (Time.realtimeSinceStartup - lastOrbitCalc > 0.5f)
                     RecalculateOrbitMode();
             }
             else if (mode == 2)
             {
-                if (Time.realtimeSinceStartup - lastCalc3 > 0.5f)
+                if (Time.realtimeSinceStartup - lastRendezvousCalc > 0.5f)
                     RecalculateRendezvous();
             }
-            else if (Time.realtimeSinceStartup - lastCalc4 > 0.25f)
+            else if (Time.realtimeSinceStartup - lastWarpToCalc > 0.25f)
                 RecalculateWarpTo();
         }
 
@@ -303,7 +303,7 @@ namespace TransferWarp
             // already too close.
             bool okPlanetRoute = haveResult && (departUT - LeadSeconds > nowUT + 30 || departUT > nowUT + 30);
             isWarping = TimeWarp.CurrentRateIndex > 0;
-            if (!inFlightC || !okPlanetRoute)
+            if (!inFlightCached || !okPlanetRoute)
                 planetWarpWhy = null;
             else if (Time.realtimeSinceStartup - lastWarpCheck > 0.4f)
             {
@@ -321,7 +321,7 @@ namespace TransferWarp
             planetWhy = null;
             vesselInc = 0;
             vesselEcc = 0;
-            if (inFlightC && Origin != null && Target != null)
+            if (inFlightCached && Origin != null && Target != null)
             {
                 Vessel v = FlightGlobals.ActiveVessel;
                 planetWhy = PlanetPlanUnavailable(v);
@@ -382,7 +382,7 @@ namespace TransferWarp
         {
             GUILayout.Label("TRANSFER WARP", Ui.Title);
             Ui.Rule();
-            if (inFlightC)
+            if (inFlightCached)
             {
                 GUILayout.BeginHorizontal();
                 if (GUILayout.Button("PLANET TO PLANET", mode == 0 ? Ui.TabOn : Ui.Tab)) Defer(() => SwitchMode(0));
@@ -392,11 +392,11 @@ namespace TransferWarp
                 GUILayout.EndHorizontal();
             }
 
-            if (mode == 1 && inFlightC)
+            if (mode == 1 && inFlightCached)
                 DrawOrbitMode();
-            else if (mode == 2 && inFlightC)
+            else if (mode == 2 && inFlightCached)
                 DrawRendezvousMode();
-            else if (mode == 3 && inFlightC)
+            else if (mode == 3 && inFlightCached)
                 DrawWarpToMode();
             else
                 DrawPlanetMode();
@@ -549,7 +549,7 @@ namespace TransferWarp
                         double now = Planetarium.GetUniversalTime();
                         double when = departUT - LeadSeconds;
                         if (when <= now + 30) when = departUT;
-                        if (inFlightC)
+                        if (inFlightCached)
                         {
                             string why = WarpProblem(FlightGlobals.ActiveVessel, when);
                             if (why != null)
@@ -583,7 +583,7 @@ namespace TransferWarp
             else
                 GUILayout.Label(message, Ui.Note);
 
-            if (inFlightC)
+            if (inFlightCached)
             {
                 Ui.Header("MANEUVER");
                 GUI.enabled = planetWhy == null && !searching;
@@ -668,7 +668,7 @@ namespace TransferWarp
                 Defer(() =>
                 {
                     page = Math.Max(0, page - 1);
-                    lastCalc2 = -10f;
+                    lastOrbitCalc = -10f;
                 });
             }
             GUI.enabled = true;
@@ -681,7 +681,7 @@ namespace TransferWarp
                     // Reads PageCount at click time, so the next page stays in range even if the
                     // rows changed since drawing.
                     page = Math.Min(PageCount - 1, page + 1);
-                    lastCalc2 = -10f;
+                    lastOrbitCalc = -10f;
                 });
             }
             GUI.enabled = true;
