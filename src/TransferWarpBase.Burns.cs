@@ -42,7 +42,7 @@ namespace TransferWarp
                 if (b == main || b.referenceBody != main || b.orbit == null) continue;
                 BodyRow row = new BodyRow();
                 row.body = b;
-                row.incWarn = Math.Abs(v.orbit.inclination - b.orbit.inclination) > 5;
+                row.incWarn = Math.Abs(v.orbit.inclination - b.orbit.inclination) > IncWarnDiff;
                 row.eccWarn = v.orbit.eccentricity - b.orbit.eccentricity > EccWarnThreshold;
                 rows.Add(row);
             }
@@ -60,8 +60,8 @@ namespace TransferWarp
             double mu = main.gravParameter;
             double t  = Planetarium.GetUniversalTime();
 
-            int start = page * 8;
-            int end = Math.Min(rows.Count, start + 8);
+            int start = page * BodiesPerPage;
+            int end = Math.Min(rows.Count, start + BodiesPerPage);
 
             for (int i = start; i < end; i++)
             {

@@ -8,7 +8,7 @@ namespace TransferWarp
     // Shared logic + window for both scenes.
     public abstract partial class TransferWarpBase : MonoBehaviour
     {
-        private Rect win = new Rect(220f, 120f, 740f, 10f);
+        private Rect win = new Rect(220f, 120f, WindowWidth, 10f);
         private readonly List<Action> pending = new List<Action>();
 
         /// <summary>
@@ -233,7 +233,7 @@ namespace TransferWarp
         private static Texture2D MakeIcon()
         {
             var back = new Color(0.05490196f, 0.05490196f, 0.05490196f, 1f);
-            var ringCol = new Color(1f, 0.55f, 0.08f, 1f);
+            var ringCol = Ui.Orange;
             var sunCol = new Color(1f, 0.82f, 0.35f, 1f);
             float[] radii = { 6.5f, 11.5f, 16.5f };
             float[] angles = { 0.7f, 2.9f, 5.1f };

@@ -114,9 +114,9 @@ namespace TransferWarp
                 double tFlight = (e0 * System.Math.Sinh(fH) - fH) * System.Math.Sqrt(aH * aH * aH / muO);
                 double tbT = w - tFlight;
                 double scanStep = System.Math.Max(1.0, vo.period / 2000.0);
-                // bestErr starts at MinWarpAhead, so only alignments better than that value count;
-                // if none do, tb0 stays at tbT and the later threshold test rejects the window.
-                double bestErr = MinWarpAhead;
+                // bestErr starts at 10 rad, above any angle, so the scan keeps its best alignment;
+                // if no time is scanned, tb0 stays at tbT and the later threshold test rejects the window.
+                double bestErr = 10.0;
                 double tb0 = tbT;
                 // Scan one full parking orbit centred on the ideal burn time, skipping times
                 // before the 60 s lead or past the patch end. The step is period/2000, but never
@@ -144,7 +144,7 @@ namespace TransferWarp
                     }
                     if (SliceDue()) yield return null;
                 }
-                if (bestErr > EccWarnThreshold)
+                if (bestErr > 0.35)
                 {
                     failNote = "Your orbit can't line up with the escape direction (check its direction and tilt).";
                     continue;
@@ -165,7 +165,7 @@ namespace TransferWarp
                 double wOut = double.MaxValue;
                 double wHor = 0.0;
                 // Try seven burn times, ±3 scan steps around the best one. Each gets a bracket of
-                // dv0 ± AtmoMargin, and the time is used only if the miss distance changes sign
+                // dv0 ± 100 m/s, and the time is used only if the miss distance changes sign
                 // across that bracket.
                 for (int off = -3; off <= 3; off++)
                 {
@@ -174,8 +174,8 @@ namespace TransferWarp
                     Vector3d r = vo.getRelativePositionAtUT(tb);
                     Vector3d vel = vo.getOrbitalVelocityAtUT(tb);
                     double speed = vel.magnitude;
-                    double lo = dv0 - AtmoMargin;
-                    double hi = dv0 + AtmoMargin;
+                    double lo = dv0 - 100.0;
+                    double hi = dv0 + 100.0;
                     double mLo, oLo;
                     bool okLo = EjectionMiss(scratch, helio, r, vel, speed, tb, lo, origin, target, parent, horizon, out mLo, out oLo);
                     double mHi, oHi;
@@ -186,7 +186,7 @@ namespace TransferWarp
                     if (!(okLo && okHi) || mLo * mHi > 0.0) continue;
 
                     bool broke = false;
-                    // Sixteen halvings shrink the bracket to 1/65536 of 2·AtmoMargin.
+                    // Sixteen halvings shrink the 200 m/s bracket to 1/65536 of its width.
                     for (int it = 0; it < 16; it++)
                     {
                         double mid = 0.5 * (lo + hi);
@@ -508,7 +508,7 @@ namespace TransferWarp
             rvRows.Sort(delegate (RvRow x, RvRow y) { return x.dist.CompareTo(y.dist); });
             // Page count rounds up with 8 rows per page, and is never less than 1 even when the
             // list is empty.
-            int pages = System.Math.Max(1, (rvRows.Count + 8 - 1) / 8);
+            int pages = System.Math.Max(1, (rvRows.Count + RvPerPage - 1) / RvPerPage);
             // The stored page is clamped because the list may have shrunk since the user last
             // paged.
             rvPage = Mathf.Clamp(rvPage, 0, pages - 1);
@@ -541,7 +541,7 @@ namespace TransferWarp
             if (rvActiveWhy != null) GUILayout.Label(rvActiveWhy, rvActiveIsBody ? Ui.Warn : Ui.Note);
 
             // ---- other objects: 8 rows per page ----
-            int pages = System.Math.Max(1, (rvRows.Count + 8 - 1) / 8);
+            int pages = System.Math.Max(1, (rvRows.Count + RvPerPage - 1) / RvPerPage);
             int page = Mathf.Clamp(rvPage, 0, pages - 1);
             GUILayout.Space(6);
             GUILayout.BeginHorizontal();
@@ -570,8 +570,8 @@ namespace TransferWarp
                 GUILayout.Label("ORBIT (KM)", Ui.DimLabel, GUILayout.Width(130));
                 GUILayout.Label("~DV (M/S)", Ui.DimLabel, GUILayout.Width(66));
                 GUILayout.EndHorizontal();
-                int from = page * 8;
-                int count = System.Math.Min(rvRows.Count, from + 8);
+                int from = page * RvPerPage;
+                int count = System.Math.Min(rvRows.Count, from + RvPerPage);
                 for (int i = from; i < count; i++)
                 {
                     RvRow r = rvRows[i];
@@ -591,7 +591,7 @@ namespace TransferWarp
             if (rvHidden > 0)
                 GUILayout.Label(rvHidden + " object(s) not in a stable orbit are hidden.", Ui.Note);
             GUILayout.Label("TRANSFER = the rendezvous burn only.  FULL = also the brake burn.  " +
-                            "PLANE = angle between orbit planes.  ~DV = rough guess.  You stop " + 0.2.ToString("0.0#") + " km from the target.", Ui.Note);
+                            "PLANE = angle between orbit planes.  ~DV = rough guess.  You stop " + (StandoffMeters / 1000.0).ToString("0.0#") + " km from the target.", Ui.Note);
             DrawStatus();
         }
 
