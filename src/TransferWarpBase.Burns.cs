@@ -272,8 +272,7 @@ namespace TransferWarp
             double v1 = Math.Sqrt(mu * (2 / r1 - 1 / at));
             // The burn is measured against the actual speed at d, so on an eccentric orbit it
             // depends on where the departure falls.
-            double vOrbit = v1 - o.getOrbitalVelocityAtUT(d).magnitude;
-            return vOrbit;
+            return v1 - o.getOrbitalVelocityAtUT(d).magnitude;
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace TransferWarp
             double tp = tFrom, fp = Vector3d.Dot(original.getRelativePositionAtUT(tp), nT);
             for(int i=1;i<=NScan;i++)
             {
-                double tt = tFrom + (tTo-tFrom)*(double)i/NScan;
+                double tt = tFrom + (tTo-tFrom)*i/NScan;
                 double ff = Vector3d.Dot(original.getRelativePositionAtUT(tt), nT);
                 // fp*ff <= 0 also counts a sample lying exactly on the plane. At most 4 crossings
                 // are kept; later ones are skipped but the scan still runs so the slicing stays

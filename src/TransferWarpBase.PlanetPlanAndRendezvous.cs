@@ -450,10 +450,10 @@ namespace TransferWarp
                 return;
             }
             Vessel v = FlightGlobals.ActiveVessel;
-            string probForTarget = RvShipProblem(v);
-            if (probForTarget != null)
+            string shipProblem = RvShipProblem(v);
+            if (shipProblem != null)
             {
-                rvMessage = probForTarget;
+                rvMessage = shipProblem;
                 return;
             }
 
