@@ -25,7 +25,7 @@ namespace TransferWarp.Tests
         internal static int Nodes => FlightGlobals.ActiveVessel.patchedConicSolver.maneuverNodes.Count;
 
         [Fact]
-        public void J1_ToolbarButtonOpensTheWindowInBothScenes()
+        public void ToolbarButtonOpensTheWindowInBothScenes()
         {
             Play.Start("flight");
             Assert.Single(Engine.Behaviours.OfType<TransferWarpFlight>());
@@ -52,7 +52,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J2_NextTransferWindowKerbinToDuna()
+        public void NextTransferWindowKerbinToDuna()
         {
             Play.Start("tracking");
             Go("FROM/Kerbin");
@@ -68,7 +68,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J3_WarpStopsAtTheWindowLessTheLead()
+        public void WarpStopsAtTheWindowLessTheLead()
         {
             Play.Start("flight");
             Go("PLANET TO PLANET", "TO/Moho", "Duna", "tw_days=2", "tw_hours=0", "WARP TO WINDOW");
@@ -81,7 +81,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J4_NodesTowardDuna()
+        public void NodesTowardDuna()
         {
             Play.Start("flight");
             Go("PLANET TO PLANET", "TO/Moho", "Duna");
@@ -101,7 +101,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J5_MyOrbitListsTheMoonsWithTheirWindows()
+        public void MyOrbitListsTheMoonsWithTheirWindows()
         {
             Play.Start("flight");
             Go("MY ORBIT");
@@ -113,7 +113,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J6_NodesTowardTheMun()
+        public void NodesTowardTheMun()
         {
             Play.Start("flight");
             Go("MY ORBIT", "Mun/MANEUVER");
@@ -125,7 +125,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J7_RendezvousListsTheOtherVesselsNearestFirst()
+        public void RendezvousListsTheOtherVesselsNearestFirst()
         {
             Play.Start("flight");
             Go("RENDEZVOUS");
@@ -142,7 +142,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J8_RendezvousNodesWithAndWithoutTheBrake()
+        public void RendezvousNodesWithAndWithoutTheBrake()
         {
             Play.Start("flight");
             Go("RENDEZVOUS", "Station Alpha/TRANSFER");
@@ -156,7 +156,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J9_WarpToApoapsis()
+        public void WarpToApoapsis()
         {
             Play.Start("flight");
             Go("WARP TO", "EXACTLY AT");
@@ -168,7 +168,7 @@ namespace TransferWarp.Tests
         }
 
         [Fact]
-        public void J10_TextFieldFocusHoldsTheInputLock()
+        public void TextFieldFocusHoldsTheInputLock()
         {
             Play.Start("tracking");
             Go("tw_days=1");
